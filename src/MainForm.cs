@@ -96,6 +96,16 @@ public sealed class MainForm : Form
     /// scale factors round-trip cleanly even if <see cref="Control.DeviceDpi"/> is quantized.</summary>
     private int _currentDpi = 96;
 
+    /// <summary>Control.DeviceDpi is missing from Mono's WinForms; the screen's DPI stands in.</summary>
+    private new int DeviceDpi
+    {
+        get
+        {
+            using var g = Graphics.FromHwnd(IntPtr.Zero);
+            return (int)g.DpiX;
+        }
+    }
+
     /// <summary>
     /// Both start at -1 so the first layout always builds every font and fits the title; afterwards
     /// fonts are rebuilt only when the DPI or the title width actually changes.
@@ -402,7 +412,7 @@ public sealed class MainForm : Form
                     // OnResize or an explicit ApplyDpiAndLayout after restore.
                     if (WindowState != FormWindowState.Minimized)
                     {
-                        if (m.LParam != nint.Zero)
+                        if (m.LParam != IntPtr.Zero)
                         {
                             var suggested = Marshal.PtrToStructure<NativeRect>(m.LParam);
                             // Only the location is taken from the suggested rectangle; the size
@@ -423,7 +433,7 @@ public sealed class MainForm : Form
             {
                 LauncherLog.Error("WndProc.WM_DPICHANGED", ex);
             }
-            m.Result = nint.Zero;
+            m.Result = IntPtr.Zero;
             return;
         }
 

@@ -52,9 +52,8 @@ public sealed class UpdateEngine : IDisposable
         _maxConcurrency = Math.Clamp(maxConcurrency, 1, 8);
         // An injected handler is used unchanged, so none of these pool or decompression settings
         // apply to it. The HttpClient created below disposes it together with itself.
-        var handler2 = handler ?? new SocketsHttpHandler
+        var handler2 = handler ?? new HttpClientHandler
         {
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5),
             AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
             MaxConnectionsPerServer = _maxConcurrency + 2
         };
@@ -83,7 +82,7 @@ public sealed class UpdateEngine : IDisposable
         req.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
         using var resp = await _http.SendAsync(req, ct);
         resp.EnsureSuccessStatusCode();
-        await using var stream = await resp.Content.ReadAsStreamAsync(ct);
+        using var stream = await resp.Content.ReadAsStreamAsync(ct);
         var m = await JsonSerializer.DeserializeAsync<ReleaseManifest>(stream, JsonOpts, ct);
         if (m == null || string.IsNullOrWhiteSpace(m.Version))
             throw new InvalidDataException("Манифест релиза пуст или повреждён.");
@@ -105,8 +104,8 @@ public sealed class UpdateEngine : IDisposable
     public static async Task<string> ComputeSha256Async(string filePath, CancellationToken ct)
     {
         using var sha = SHA256.Create();
-        await using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 256 * 1024, useAsync: true);
-        var hash = await sha.ComputeHashAsync(fs, ct);
+        using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 256 * 1024, useAsync: true);
+        var hash = await SHA256.HashDataAsync(fs, ct);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
 
@@ -879,8 +878,8 @@ public sealed class UpdateEngine : IDisposable
                 else
                     ReportAbsolute(0);
 
-                await using var netStream = await resp.Content.ReadAsStreamAsync(ct);
-                await using (var fs = new FileStream(partPath, resuming ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, useAsync: true))
+                using var netStream = await resp.Content.ReadAsStreamAsync(ct);
+                using (var fs = new FileStream(partPath, resuming ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, useAsync: true))
                 {
                     var buf = new byte[128 * 1024];
                     int read;
@@ -1130,7 +1129,7 @@ public sealed class UpdateEngine : IDisposable
         long fileOffset = 0;
         var eof = false;
 
-        await using var src = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 256 * 1024, useAsync: true);
+        using var src = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 256 * 1024, useAsync: true);
 
         while (true)
         {
@@ -1215,8 +1214,8 @@ public sealed class UpdateEngine : IDisposable
             // A leftover .delta file from an earlier run is removed before a fresh one is built.
             if (File.Exists(deltaPath)) File.Delete(deltaPath);
 
-            await using (var src = new FileStream(plan.LocalSourcePath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 256 * 1024, useAsync: true))
-            await using (var dst = new FileStream(deltaPath, FileMode.Create, FileAccess.Write, FileShare.None, 256 * 1024, useAsync: true))
+            using (var src = new FileStream(plan.LocalSourcePath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 256 * 1024, useAsync: true))
+            using (var dst = new FileStream(deltaPath, FileMode.Create, FileAccess.Write, FileShare.None, 256 * 1024, useAsync: true))
             {
                 var copyBuf = new byte[256 * 1024];
                 var i = 0;
@@ -1332,7 +1331,7 @@ public sealed class UpdateEngine : IDisposable
 
                 var result = new byte[expected];
                 var filled = 0;
-                await using var netStream = await resp.Content.ReadAsStreamAsync(ct);
+                using var netStream = await resp.Content.ReadAsStreamAsync(ct);
                 while (filled < expected)
                 {
                     // Reads into the unfilled tail of the result. An early end of stream stops the

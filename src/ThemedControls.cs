@@ -1,0 +1,196 @@
+/*
+ * The launcher's self-painted controls: the gold play/folder buttons, the gold progress bar and the
+ * patch-notes list. Each paints in MainForm's palette and scales its strokes and padding by the
+ * factor MainForm hands it through SetDpiScale; text uses the control's Font, which MainForm sizes.
+ */
+using System.Drawing.Drawing2D;
+
+namespace BylinaLauncher;
+
+/// <summary>
+/// Flat button: the primary one is filled gold with dark text, the secondary one is dark with a gold
+/// edge, and a disabled one of either kind is drawn muted.
+/// </summary>
+public sealed class ThemedButton : Control
+{
+    private readonly bool _primary;
+    private float _scale = 1f;
+
+    public ThemedButton(bool primary)
+    {
+        _primary = primary;
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
+            | ControlStyles.ResizeRedraw, true);
+        BackColor = Color.FromArgb(20, 14, 10);
+    }
+
+    public void SetDpiScale(float scale)
+    {
+        _scale = scale;
+        Invalidate();
+    }
+
+    protected override void OnTextChanged(EventArgs e)
+    {
+        base.OnTextChanged(e);
+        Invalidate();
+    }
+
+    protected override void OnEnabledChanged(EventArgs e)
+    {
+        base.OnEnabledChanged(e);
+        Invalidate();
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        var rect = new Rectangle(0, 0, Width - 1, Height - 1);
+        if (rect.Width <= 1 || rect.Height <= 1)
+            return;
+        var g = e.Graphics;
+        Color top, bottom, edge, text;
+        if (!Enabled)
+        {
+            (top, bottom, edge, text) = (Color.FromArgb(62, 50, 38), Color.FromArgb(46, 36, 27), Color.FromArgb(96, 82, 60), Color.FromArgb(148, 136, 114));
+        }
+        else if (_primary)
+        {
+            (top, bottom, edge, text) = (Color.FromArgb(255, 224, 130), Color.FromArgb(224, 165, 38), Color.FromArgb(255, 236, 170), Color.FromArgb(20, 14, 10));
+        }
+        else
+        {
+            (top, bottom, edge, text) = (Color.FromArgb(44, 31, 20), Color.FromArgb(28, 19, 12), Color.FromArgb(132, 96, 38), Color.FromArgb(242, 228, 196));
+        }
+        using (var fill = new LinearGradientBrush(rect, top, bottom, LinearGradientMode.Vertical))
+            g.FillRectangle(fill, rect);
+        using (var pen = new Pen(edge, Math.Max(1f, _scale)))
+            g.DrawRectangle(pen, rect);
+        TextRenderer.DrawText(g, Text, Font, rect, text,
+            TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
+    }
+}
+
+/// <summary>
+/// Dark track with a gold edge, filled from the left in proportion to Value (0..1), with the
+/// percentage in the middle.
+/// </summary>
+public sealed class GoldProgressBar : Control
+{
+    private double _value;
+    private float _scale = 1f;
+
+    public GoldProgressBar()
+    {
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
+            | ControlStyles.ResizeRedraw, true);
+        BackColor = Color.FromArgb(20, 14, 10);
+    }
+
+    public double Value
+    {
+        get => _value;
+        set
+        {
+            _value = Math.Clamp(value, 0, 1);
+            Invalidate();
+        }
+    }
+
+    public void SetDpiScale(float scale)
+    {
+        _scale = scale;
+        Invalidate();
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        var rect = new Rectangle(0, 0, Width - 1, Height - 1);
+        if (rect.Width <= 1 || rect.Height <= 1)
+            return;
+        var g = e.Graphics;
+        using (var track = new SolidBrush(Color.FromArgb(30, 21, 14)))
+            g.FillRectangle(track, rect);
+        var inset = Math.Max(1, (int)Math.Round(3 * _scale));
+        var inner = Rectangle.Inflate(rect, -inset, -inset);
+        var fillW = (int)Math.Round(inner.Width * _value);
+        if (fillW > 0 && inner.Height > 0)
+        {
+            var fillRect = new Rectangle(inner.X, inner.Y, fillW, inner.Height);
+            using var fill = new LinearGradientBrush(fillRect, Color.FromArgb(224, 165, 38), Color.FromArgb(255, 224, 130), LinearGradientMode.Horizontal);
+            g.FillRectangle(fill, fillRect);
+        }
+        using (var pen = new Pen(Color.FromArgb(132, 96, 38), Math.Max(1f, _scale)))
+            g.DrawRectangle(pen, rect);
+        var label = (int)Math.Round(_value * 100) + " %";
+        var flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine;
+        var shadow = rect;
+        shadow.Offset(1, 1);
+        TextRenderer.DrawText(g, label, Font, shadow, Color.FromArgb(20, 14, 10), flags);
+        TextRenderer.DrawText(g, label, Font, rect, Color.FromArgb(242, 228, 196), flags);
+    }
+}
+
+/// <summary>
+/// The patch notes as a bulleted list, each note wrapped to the panel's width; a note whose first
+/// line does not fit above the bottom edge is left out, with those after it.
+/// </summary>
+public sealed class ThemedChangelogPanel : Control
+{
+    private List<string> _notes = [];
+    private float _scale = 1f;
+
+    public ThemedChangelogPanel()
+    {
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
+            | ControlStyles.ResizeRedraw, true);
+        BackColor = Color.FromArgb(26, 18, 12);
+    }
+
+    public void SetNotes(IEnumerable<string> notes)
+    {
+        _notes = notes.ToList();
+        Invalidate();
+    }
+
+    public void SetDpiScale(float scale)
+    {
+        _scale = scale;
+        Invalidate();
+    }
+
+    private int S(int px) => (int)Math.Round(px * _scale);
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        var rect = new Rectangle(0, 0, Width - 1, Height - 1);
+        if (rect.Width <= 1 || rect.Height <= 1)
+            return;
+        var g = e.Graphics;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        using (var fill = new SolidBrush(BackColor))
+            g.FillRectangle(fill, rect);
+        using (var pen = new Pen(Color.FromArgb(132, 96, 38), Math.Max(1f, _scale)))
+            g.DrawRectangle(pen, rect);
+
+        var pad = S(10);
+        var bullet = Math.Max(2, S(5));
+        var textLeft = pad + bullet + S(8);
+        var textW = Width - textLeft - pad;
+        if (textW <= 0)
+            return;
+        var flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix;
+        var lineH = TextRenderer.MeasureText(g, "Ag", Font, new Size(textW, int.MaxValue), flags).Height;
+        using var bulletBrush = new SolidBrush(Color.FromArgb(255, 214, 110));
+        var y = pad;
+        foreach (var note in _notes)
+        {
+            if (y + lineH > Height - pad)
+                break;
+            var h = TextRenderer.MeasureText(g, note, Font, new Size(textW, int.MaxValue), flags).Height;
+            g.FillEllipse(bulletBrush, pad, y + (lineH - bullet) / 2, bullet, bullet);
+            TextRenderer.DrawText(g, note, Font, new Rectangle(textLeft, y, textW, Math.Min(h, Height - pad - y)),
+                Color.FromArgb(242, 228, 196), flags);
+            y += h + S(4);
+        }
+    }
+}
