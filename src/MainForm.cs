@@ -946,8 +946,13 @@ public sealed class MainForm : Form
         _btnPlay.Enabled = false;
         _btnPlay.Text = "ОБНОВЛЕНИЕ…";
 
+        // Reports are posted to the UI queue and can run after the flow has set its final labels,
+        // so once the flow ends they are dropped.
+        var finished = false;
         var progress = new Progress<UpdateProgress>(p =>
         {
+            if (finished)
+                return;
             _lblStage.Text = p.Stage;
             _lblDetail.Text = p.Detail;
             _progressBar.Value = p.Fraction;
@@ -1016,6 +1021,10 @@ public sealed class MainForm : Form
             _changelog.SetNotes(["Обновление не удалось.", "Проверьте интернет и нажмите «Повторить» под полосой прогресса."]);
             _btnPlay.Text = "ПОВТОРИТЬ";
             _btnPlay.Enabled = true;
+        }
+        finally
+        {
+            finished = true;
         }
     }
 
