@@ -3,8 +3,9 @@ using System.Diagnostics;
 namespace BylinaLauncher.Tests;
 
 /// <summary>
-/// Drives the built launcher as its users do: mono under the X server named by DISPLAY (tests/run
-/// starts Xvfb and the stand-ins).
+/// Jobs 8, 11, 13 and 14: drives the built launcher as its users do, with mono under the X server
+/// named by DISPLAY; tests/run starts Xvfb and the update-server stand-in and puts the user32
+/// stand-in on LD_LIBRARY_PATH.
 /// </summary>
 public sealed class LauncherProcessTests : IDisposable
 {
@@ -42,5 +43,46 @@ public sealed class LauncherProcessTests : IDisposable
 
         Assert.False(File.Exists(old));
         Assert.Contains("[preview] saved " + shot + " (720x524", output);
+    }
+
+    [Fact]
+    public void DpiStressTestPasses()
+    {
+        Assert.Contains("[stress-test] PASS: 0 errors", RunLauncher("--stress-test-dpi"));
+    }
+
+    [Fact]
+    public void PreviewScreenshotIsSavedAtTheDesignSizeAndScaledAfterADpiSwitch()
+    {
+        var shot = Path.Combine(_dir, "shot.png");
+        Assert.Contains("(720x524, CurrentDpi=96,", RunLauncher("--preview-screenshot", shot));
+        Assert.Equal((720, 524), PngSize(shot));
+
+        var scaled = Path.Combine(_dir, "scaled.png");
+        Assert.Contains("(1080x786, CurrentDpi=144,", RunLauncher("--preview-screenshot", scaled, "--simulate-dpi", "144"));
+        Assert.Equal((1080, 786), PngSize(scaled));
+    }
+
+    [Fact]
+    public void AutolaunchInstallsTheReleaseAndStartsTheGame()
+    {
+        var url = Environment.GetEnvironmentVariable("BYLINA_STANDIN_URL") ?? throw new InvalidOperationException("run through tests/run");
+        var install = Path.Combine(_dir, "game");
+
+        RunLauncher("--autolaunch", "--manifest-url", url, "--install-dir", install);
+
+        var record = Path.Combine(install, "launched-by.txt");
+        for (var i = 0; i < 150 && !File.Exists(record); i++)
+            Thread.Sleep(200);
+        Thread.Sleep(200);
+        Assert.Equal([install, "--launched-by-launcher", "--launcher-path", LauncherExe], File.ReadAllLines(record));
+        Assert.True(File.Exists(Path.Combine(install, ".installed.json")));
+    }
+
+    private static (int Width, int Height) PngSize(string path)
+    {
+        var header = File.ReadAllBytes(path);
+        int At(int offset) => header[offset] << 24 | header[offset + 1] << 16 | header[offset + 2] << 8 | header[offset + 3];
+        return (At(16), At(20));
     }
 }
