@@ -8,26 +8,42 @@ using System.Drawing.Drawing2D;
 namespace BylinaLauncher;
 
 /// <summary>
-/// Flat button: the primary one is filled gold with dark text, the secondary one is dark with a gold
-/// edge, and a disabled one of either kind is drawn muted.
+/// What the three controls share: they paint themselves double-buffered and scale strokes and
+/// padding by the factor MainForm's layout hands them.
 /// </summary>
-public sealed class ThemedButton : Control
+public abstract class ThemedControl : Control
 {
-    private readonly bool _primary;
-    private float _scale = 1f;
+    protected float DpiScaleFactor { get; private set; } = 1f;
 
-    public ThemedButton(bool primary)
+    protected ThemedControl(Color backColor)
     {
-        _primary = primary;
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
             | ControlStyles.ResizeRedraw, true);
-        BackColor = Color.FromArgb(20, 14, 10);
+        BackColor = backColor;
     }
 
     public void SetDpiScale(float scale)
     {
-        _scale = scale;
+        DpiScaleFactor = scale;
         Invalidate();
+    }
+
+    /// <summary>Scales a 96-DPI pixel length.</summary>
+    protected int S(int px) => (int)Math.Round(px * DpiScaleFactor);
+}
+
+/// <summary>
+/// Flat button: the primary one is filled gold with dark text, the secondary one is dark with a gold
+/// edge, and a disabled one of either kind is drawn muted.
+/// </summary>
+public sealed class ThemedButton : ThemedControl
+{
+    private readonly bool _primary;
+
+    public ThemedButton(bool primary)
+        : base(Color.FromArgb(20, 14, 10))
+    {
+        _primary = primary;
     }
 
     protected override void OnTextChanged(EventArgs e)
@@ -63,7 +79,7 @@ public sealed class ThemedButton : Control
         }
         using (var fill = new LinearGradientBrush(rect, top, bottom, LinearGradientMode.Vertical))
             g.FillRectangle(fill, rect);
-        using (var pen = new Pen(edge, Math.Max(1f, _scale)))
+        using (var pen = new Pen(edge, Math.Max(1f, DpiScaleFactor)))
             g.DrawRectangle(pen, rect);
         TextRenderer.DrawText(g, Text, Font, rect, text,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
@@ -74,16 +90,13 @@ public sealed class ThemedButton : Control
 /// Dark track with a gold edge, filled from the left in proportion to Value (0..1), with the
 /// percentage in the middle.
 /// </summary>
-public sealed class GoldProgressBar : Control
+public sealed class GoldProgressBar : ThemedControl
 {
     private double _value;
-    private float _scale = 1f;
 
     public GoldProgressBar()
+        : base(Color.FromArgb(20, 14, 10))
     {
-        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
-            | ControlStyles.ResizeRedraw, true);
-        BackColor = Color.FromArgb(20, 14, 10);
     }
 
     public double Value
@@ -96,12 +109,6 @@ public sealed class GoldProgressBar : Control
         }
     }
 
-    public void SetDpiScale(float scale)
-    {
-        _scale = scale;
-        Invalidate();
-    }
-
     protected override void OnPaint(PaintEventArgs e)
     {
         var rect = new Rectangle(0, 0, Width - 1, Height - 1);
@@ -110,7 +117,7 @@ public sealed class GoldProgressBar : Control
         var g = e.Graphics;
         using (var track = new SolidBrush(Color.FromArgb(30, 21, 14)))
             g.FillRectangle(track, rect);
-        var inset = Math.Max(1, (int)Math.Round(3 * _scale));
+        var inset = Math.Max(1, S(3));
         var inner = Rectangle.Inflate(rect, -inset, -inset);
         var fillW = (int)Math.Round(inner.Width * _value);
         if (fillW > 0 && inner.Height > 0)
@@ -119,7 +126,7 @@ public sealed class GoldProgressBar : Control
             using var fill = new LinearGradientBrush(fillRect, Color.FromArgb(224, 165, 38), Color.FromArgb(255, 224, 130), LinearGradientMode.Horizontal);
             g.FillRectangle(fill, fillRect);
         }
-        using (var pen = new Pen(Color.FromArgb(132, 96, 38), Math.Max(1f, _scale)))
+        using (var pen = new Pen(Color.FromArgb(132, 96, 38), Math.Max(1f, DpiScaleFactor)))
             g.DrawRectangle(pen, rect);
         var label = (int)Math.Round(_value * 100) + " %";
         var flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine;
@@ -134,16 +141,13 @@ public sealed class GoldProgressBar : Control
 /// The patch notes as a bulleted list, each note wrapped to the panel's width; a note whose first
 /// line does not fit above the bottom edge is left out, with those after it.
 /// </summary>
-public sealed class ThemedChangelogPanel : Control
+public sealed class ThemedChangelogPanel : ThemedControl
 {
     private List<string> _notes = [];
-    private float _scale = 1f;
 
     public ThemedChangelogPanel()
+        : base(Color.FromArgb(26, 18, 12))
     {
-        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
-            | ControlStyles.ResizeRedraw, true);
-        BackColor = Color.FromArgb(26, 18, 12);
     }
 
     public void SetNotes(IEnumerable<string> notes)
@@ -151,14 +155,6 @@ public sealed class ThemedChangelogPanel : Control
         _notes = notes.ToList();
         Invalidate();
     }
-
-    public void SetDpiScale(float scale)
-    {
-        _scale = scale;
-        Invalidate();
-    }
-
-    private int S(int px) => (int)Math.Round(px * _scale);
 
     protected override void OnPaint(PaintEventArgs e)
     {
@@ -169,7 +165,7 @@ public sealed class ThemedChangelogPanel : Control
         g.SmoothingMode = SmoothingMode.AntiAlias;
         using (var fill = new SolidBrush(BackColor))
             g.FillRectangle(fill, rect);
-        using (var pen = new Pen(Color.FromArgb(132, 96, 38), Math.Max(1f, _scale)))
+        using (var pen = new Pen(Color.FromArgb(132, 96, 38), Math.Max(1f, DpiScaleFactor)))
             g.DrawRectangle(pen, rect);
 
         var pad = S(10);

@@ -166,14 +166,21 @@ public sealed class UpdateEngineTests : IDisposable
         Assert.False(File.Exists(Installed("Game.exe")));
     }
 
-    [Fact]
-    public async Task SelfUpdateSwapsInTheNewExeAndKeepsTheOld()
+    /// <summary>A running launcher exe holding Notes, and a release offering Dropped as the new launcher under the given checksum.</summary>
+    private (string Exe, ReleaseManifest Manifest) OfferLauncher(string sha256)
     {
         var exe = Path.Combine(_root, "BylinaLauncher.exe");
         File.WriteAllBytes(exe, Notes);
         var manifest = _server.Publish("1.0.0", ("Game.exe", GameV1));
         _server.Files["/launcher/BylinaLauncher.exe"] = Dropped;
-        manifest.Launcher = new LauncherRelease { Url = "launcher/BylinaLauncher.exe", Sha256 = ReleaseServer.Sha256(Dropped), Size = Dropped.Length, Version = "1.3.0" };
+        manifest.Launcher = new LauncherRelease { Url = "launcher/BylinaLauncher.exe", Sha256 = sha256, Size = Dropped.Length, Version = "1.3.0" };
+        return (exe, manifest);
+    }
+
+    [Fact]
+    public async Task SelfUpdateSwapsInTheNewExeAndKeepsTheOld()
+    {
+        var (exe, manifest) = OfferLauncher(ReleaseServer.Sha256(Dropped));
 
         Assert.True(await _engine.TrySelfUpdateAsync(manifest, ReleaseServer.ManifestUrl, exe, null, CancellationToken.None));
         Assert.Equal(Dropped, File.ReadAllBytes(exe));
@@ -185,11 +192,7 @@ public sealed class UpdateEngineTests : IDisposable
     [Fact]
     public async Task SelfUpdateChecksumMismatchArmsTheCooldown()
     {
-        var exe = Path.Combine(_root, "BylinaLauncher.exe");
-        File.WriteAllBytes(exe, Notes);
-        var manifest = _server.Publish("1.0.0", ("Game.exe", GameV1));
-        _server.Files["/launcher/BylinaLauncher.exe"] = Dropped;
-        manifest.Launcher = new LauncherRelease { Url = "launcher/BylinaLauncher.exe", Sha256 = ReleaseServer.Sha256(GameV1), Size = Dropped.Length };
+        var (exe, manifest) = OfferLauncher(ReleaseServer.Sha256(GameV1));
 
         await Assert.ThrowsAsync<InvalidDataException>(() => _engine.TrySelfUpdateAsync(manifest, ReleaseServer.ManifestUrl, exe, null, CancellationToken.None));
         Assert.True(File.Exists(exe + ".selfupdate-failed"));
