@@ -103,7 +103,6 @@ public sealed class UpdateEngine : IDisposable
     /// </summary>
     public static async Task<string> ComputeSha256Async(string filePath, CancellationToken ct)
     {
-        using var sha = SHA256.Create();
         using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 256 * 1024, useAsync: true);
         var hash = await SHA256.HashDataAsync(fs, ct);
         return Convert.ToHexString(hash).ToLowerInvariant();

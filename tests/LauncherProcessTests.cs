@@ -56,12 +56,28 @@ public sealed class LauncherProcessTests : IDisposable
     {
         var shot = Path.Combine(_dir, "shot.png");
         Assert.Contains("(720x524, CurrentDpi=96,", RunLauncher("--preview-screenshot", shot));
-        Assert.Equal((720, 524), PngSize(shot));
+        using (var bmp = new Bitmap(shot))
+        {
+            Assert.Equal(new Size(720, 524), bmp.Size);
+            // The sample state fills the bar (x 28..692, y 398..434 at 96 DPI) to 42 %: gold up to
+            // about x 307, dark track after it; the disabled primary button below is muted.
+            Assert.True(IsGold(bmp.GetPixel(120, 416)) && IsGold(bmp.GetPixel(295, 416)));
+            Assert.False(IsGold(bmp.GetPixel(330, 416)) || IsGold(bmp.GetPixel(600, 416)));
+            Assert.False(IsGold(bmp.GetPixel(60, 460)));
+            Assert.True(IsGold(bmp.GetPixel(11, 262)), "inner gold frame");
+        }
 
         var scaled = Path.Combine(_dir, "scaled.png");
         Assert.Contains("(1080x786, CurrentDpi=144,", RunLauncher("--preview-screenshot", scaled, "--simulate-dpi", "144"));
-        Assert.Equal((1080, 786), PngSize(scaled));
+        using (var bmp = new Bitmap(scaled))
+        {
+            Assert.Equal(new Size(1080, 786), bmp.Size);
+            Assert.True(IsGold(bmp.GetPixel(440, 624)));
+            Assert.False(IsGold(bmp.GetPixel(500, 624)));
+        }
     }
+
+    private static bool IsGold(Color c) => c.R > 200 && c.G > 140 && c.B < 150;
 
     [Fact]
     public void AutolaunchInstallsTheReleaseAndStartsTheGame()
@@ -77,12 +93,5 @@ public sealed class LauncherProcessTests : IDisposable
         Thread.Sleep(200);
         Assert.Equal([install, "--launched-by-launcher", "--launcher-path", LauncherExe], File.ReadAllLines(record));
         Assert.True(File.Exists(Path.Combine(install, ".installed.json")));
-    }
-
-    private static (int Width, int Height) PngSize(string path)
-    {
-        var header = File.ReadAllBytes(path);
-        int At(int offset) => header[offset] << 24 | header[offset + 1] << 16 | header[offset + 2] << 8 | header[offset + 3];
-        return (At(16), At(20));
     }
 }
