@@ -30,6 +30,23 @@ public abstract class ThemedControl : Control
 
     /// <summary>Scales a 96-DPI pixel length.</summary>
     protected int S(int px) => (int)Math.Round(px * DpiScaleFactor);
+
+    /// <summary>Paints nothing at degenerate sizes, so a collapsed window never draws inverted shapes.</summary>
+    protected sealed override void OnPaint(PaintEventArgs e)
+    {
+        var rect = new Rectangle(0, 0, Width - 1, Height - 1);
+        if (rect.Width > 1 && rect.Height > 1)
+            PaintThemed(e.Graphics, rect);
+    }
+
+    /// <summary>Paints the control inside rect, its outer edge one pixel in from the right and bottom.</summary>
+    protected abstract void PaintThemed(Graphics g, Rectangle rect);
+
+    protected void DrawEdge(Graphics g, Rectangle rect, Color edge)
+    {
+        using var pen = new Pen(edge, Math.Max(1f, DpiScaleFactor));
+        g.DrawRectangle(pen, rect);
+    }
 }
 
 /// <summary>
@@ -58,12 +75,8 @@ public sealed class ThemedButton : ThemedControl
         Invalidate();
     }
 
-    protected override void OnPaint(PaintEventArgs e)
+    protected override void PaintThemed(Graphics g, Rectangle rect)
     {
-        var rect = new Rectangle(0, 0, Width - 1, Height - 1);
-        if (rect.Width <= 1 || rect.Height <= 1)
-            return;
-        var g = e.Graphics;
         Color top, bottom, edge, text;
         if (!Enabled)
         {
@@ -79,8 +92,7 @@ public sealed class ThemedButton : ThemedControl
         }
         using (var fill = new LinearGradientBrush(rect, top, bottom, LinearGradientMode.Vertical))
             g.FillRectangle(fill, rect);
-        using (var pen = new Pen(edge, Math.Max(1f, DpiScaleFactor)))
-            g.DrawRectangle(pen, rect);
+        DrawEdge(g, rect, edge);
         TextRenderer.DrawText(g, Text, Font, rect, text,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
     }
@@ -109,12 +121,8 @@ public sealed class GoldProgressBar : ThemedControl
         }
     }
 
-    protected override void OnPaint(PaintEventArgs e)
+    protected override void PaintThemed(Graphics g, Rectangle rect)
     {
-        var rect = new Rectangle(0, 0, Width - 1, Height - 1);
-        if (rect.Width <= 1 || rect.Height <= 1)
-            return;
-        var g = e.Graphics;
         using (var track = new SolidBrush(Color.FromArgb(30, 21, 14)))
             g.FillRectangle(track, rect);
         var inset = Math.Max(1, S(3));
@@ -126,8 +134,7 @@ public sealed class GoldProgressBar : ThemedControl
             using var fill = new LinearGradientBrush(fillRect, Color.FromArgb(224, 165, 38), Color.FromArgb(255, 224, 130), LinearGradientMode.Horizontal);
             g.FillRectangle(fill, fillRect);
         }
-        using (var pen = new Pen(Color.FromArgb(132, 96, 38), Math.Max(1f, DpiScaleFactor)))
-            g.DrawRectangle(pen, rect);
+        DrawEdge(g, rect, Color.FromArgb(132, 96, 38));
         var label = (int)Math.Round(_value * 100) + " %";
         var flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine;
         var shadow = rect;
@@ -156,17 +163,12 @@ public sealed class ThemedChangelogPanel : ThemedControl
         Invalidate();
     }
 
-    protected override void OnPaint(PaintEventArgs e)
+    protected override void PaintThemed(Graphics g, Rectangle rect)
     {
-        var rect = new Rectangle(0, 0, Width - 1, Height - 1);
-        if (rect.Width <= 1 || rect.Height <= 1)
-            return;
-        var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         using (var fill = new SolidBrush(BackColor))
             g.FillRectangle(fill, rect);
-        using (var pen = new Pen(Color.FromArgb(132, 96, 38), Math.Max(1f, DpiScaleFactor)))
-            g.DrawRectangle(pen, rect);
+        DrawEdge(g, rect, Color.FromArgb(132, 96, 38));
 
         var pad = S(10);
         var bullet = Math.Max(2, S(5));
