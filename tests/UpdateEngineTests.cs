@@ -105,13 +105,12 @@ public sealed class UpdateEngineTests : IDisposable
         await UpdateAsync();
         var v2 = (byte[])v1.Clone();
         Array.Copy(ReleaseServer.Bytes(ReleaseServer.Block, 7), 0, v2, 4 * ReleaseServer.Block, ReleaseServer.Block);
-        var manifest = _server.Publish("1.1.0", ("world.pak", v2));
-        ReleaseServer.AddChunks(manifest.Windows!.Files[0], v2);
+        ReleaseServer.AddChunks(_server.Publish("1.1.0", ("world.pak", v2)).Windows!.Files[0], v2);
         while (_server.Requests.TryDequeue(out _)) { }
 
-        var summary = await _engine.UpdateGameAsync(manifest, ReleaseServer.ManifestUrl, _install, null, CancellationToken.None);
+        var summary = await UpdateAsync();
 
-        Assert.Equal([$"/files/world.pak bytes={4 * ReleaseServer.Block}-{5 * ReleaseServer.Block - 1}"], _server.Requests);
+        Assert.Equal(["/releases/latest.json", $"/files/world.pak bytes={4 * ReleaseServer.Block}-{5 * ReleaseServer.Block - 1}"], _server.Requests);
         Assert.Equal(ReleaseServer.Block, summary.DownloadedBytes);
         Assert.Equal(v2, File.ReadAllBytes(Installed("world.pak")));
     }
