@@ -50,10 +50,14 @@ def write(root, rel, data):
         f.write(data)
 
 
-def entry(root, rel):
-    with open(os.path.join(root, "files", rel), "rb") as f:
-        data = f.read()
+def entry(rel, data):
     return {"path": rel, "size": len(data), "sha256": hashlib.sha256(data).hexdigest()}
+
+
+def publish(root, rel, data):
+    """Writes a file of the release under files/ and returns its manifest entry."""
+    write(root, "files/" + rel, data)
+    return entry(rel, data)
 
 
 def build(args):
@@ -63,26 +67,25 @@ def build(args):
         os.makedirs(os.path.dirname(game), exist_ok=True)
         subprocess.run(["mcs", "-out:" + game, os.path.join(HERE, "Game.cs")], check=True)
 
-    world = bytearray(random.Random(1).randbytes(3 * 1024 * 1024))
-    if args.version2:
-        world[1536 * 1024:1600 * 1024] = random.Random(2).randbytes(64 * 1024)
-    write(root, "files/data/world.pak", bytes(world))
-    write(root, "files/data/readme.txt", "Былинная сеча: sample release of the update-server stand-in.\n".encode())
+    with open(game, "rb") as f:
+        files = [entry("BylinnayaSecha.exe", f.read())]
+    files.append(publish(root, "data/readme.txt", "Былинная сеча: sample release of the update-server stand-in.\n".encode()))
     legacy = os.path.join(root, "files", "data", "legacy.txt")
     if args.version2:
         if os.path.exists(legacy):
             os.remove(legacy)
     else:
-        write(root, "files/data/legacy.txt", b"Dropped by the second version.\n")
+        files.append(publish(root, "data/legacy.txt", b"Dropped by the second version.\n"))
 
-    version = "1.1.0" if args.version2 else "1.0.0"
-    files = [entry(root, "BylinnayaSecha.exe"), entry(root, "data/readme.txt")]
-    if not args.version2:
-        files.append(entry(root, "data/legacy.txt"))
-    pak = entry(root, "data/world.pak")
+    world = bytearray(random.Random(1).randbytes(3 * 1024 * 1024))
+    if args.version2:
+        world[1536 * 1024:1600 * 1024] = random.Random(2).randbytes(64 * 1024)
+    pak = publish(root, "data/world.pak", bytes(world))
     pak["chunking"] = CHUNKING
     pak["chunks"] = cdc_chunks(bytes(world), CHUNKING)
     files.append(pak)
+
+    version = "1.1.0" if args.version2 else "1.0.0"
     manifest = {
         "version": version,
         "simVersion": "sim-" + version,
