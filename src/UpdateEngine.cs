@@ -1017,14 +1017,15 @@ public sealed class UpdateEngine : IDisposable
 
     /// <summary>
     /// Resolves the path in full and throws InvalidOperationException when the result does not
-    /// begin with the root's full path. Example: "../x.dll" resolves outside the root and is
-    /// rejected.
+    /// lie inside the root's full path. Example: "../x.dll" resolves outside the root and is
+    /// rejected, and so is "../game-mods/x.dll" for the root "game".
     /// </summary>
     private static string SafeCombine(string root, string rel)
     {
         var fullRoot = Path.GetFullPath(root);
         var fullPath = Path.GetFullPath(Path.Combine(fullRoot, rel.Replace('/', Path.DirectorySeparatorChar)));
-        if (!fullPath.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase))
+        var rootWithSeparator = fullRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        if (!fullPath.StartsWith(rootWithSeparator, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Недопустимый путь в манифесте: " + rel);
         return fullPath;
     }

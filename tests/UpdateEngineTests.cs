@@ -137,6 +137,13 @@ public sealed class UpdateEngineTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             _engine.UpdateGameAsync(manifest, ReleaseServer.ManifestUrl, _install, null, CancellationToken.None));
         Assert.False(File.Exists(Path.Combine(_root, "evil.dll")));
+
+        var sibling = Path.Combine(_root, "game-mods", "evil.dll");
+        Directory.CreateDirectory(Path.GetDirectoryName(sibling)!);
+        File.WriteAllBytes(sibling, Notes);
+        manifest = _server.Publish("1.0.0", ("../game-mods/evil.dll", Notes));
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            _engine.UpdateGameAsync(manifest, ReleaseServer.ManifestUrl, _install, null, CancellationToken.None));
     }
 
     [Fact]
