@@ -773,7 +773,9 @@ public sealed class UpdateEngine : IDisposable
             progress?.Report(new UpdateProgress("Откат обновления", "Восстановление предыдущей версии…", 0.96, 0, 0, 0));
             
             // Newly added files are deleted first, then backups are moved back with overwrite.
-            // Each step swallows its own error so one stuck file does not stop the others.
+            // Each step swallows its own error so one stuck file does not stop the others; a
+            // backup that can't be moved back keeps the backup folder.
+            var restoreFailed = false;
             foreach (var rel in newlyAddedFiles)
             {
                 var p = SafeCombine(installDir, rel);
@@ -791,12 +793,15 @@ public sealed class UpdateEngine : IDisposable
                         Directory.CreateDirectory(Path.GetDirectoryName(tPath)!);
                         File.Move(bPath, tPath, overwrite: true);
                     }
-                    catch { }
+                    catch { restoreFailed = true; }
                 }
             }
-            // The message names the previous version, or "нет" when no state file was read.
-            TryDeleteDir(backupDir);
-            throw new InvalidOperationException("Ошибка установки (выполнен откат к версии " + (string.IsNullOrEmpty(prevVersion) ? "нет" : prevVersion) + "): " + ex.Message, ex);
+            // The message names the previous version, or "нет" when no state file was read, and
+            // the kept backup folder when the rollback was not complete.
+            if (!restoreFailed)
+                TryDeleteDir(backupDir);
+            var rollback = "откат к версии " + (string.IsNullOrEmpty(prevVersion) ? "нет" : prevVersion);
+            throw new InvalidOperationException("Ошибка установки (" + (restoreFailed ? rollback + " не завершён, старые файлы в " + backupDir : "выполнен " + rollback) + "): " + ex.Message, ex);
         }
     }
 

@@ -95,6 +95,15 @@ public sealed class UpdateEngineTests : IDisposable
         Assert.Equal(Dropped, File.ReadAllBytes(Installed("data/dropped.txt")));
         Assert.False(File.Exists(Installed("data/new.txt")));
         Assert.Contains("\"1.0.0\"", File.ReadAllText(Installed(".installed.json")));
+
+        // A file that can't be moved back stays in the backup folder.
+        error = await Assert.ThrowsAsync<InvalidOperationException>(() => UpdateAsync(rel =>
+        {
+            Directory.CreateDirectory(Installed("data/dropped.txt/in-the-way"));
+            throw new IOException("disk full");
+        }));
+        Assert.Contains("1.0.0 не завершён", error.Message);
+        Assert.Equal(Dropped, File.ReadAllBytes(Path.Combine(_install + ".backup", "data/dropped.txt")));
     }
 
     [Fact]
