@@ -817,6 +817,8 @@ public sealed class UpdateEngine : IDisposable
         var partPath = destinationPath + ".part";
         Exception? lastErr = null;
         var expectedSha = NormalizeSha256(expectedSha256);
+        // Bytes of this file already added to the shared counters, so a retry does not add them again.
+        var credited = 0L;
 
         for (var attempt = 1; attempt <= 3; attempt++)
         {
@@ -838,7 +840,7 @@ public sealed class UpdateEngine : IDisposable
                     if (string.Equals(sha0, expectedSha, StringComparison.OrdinalIgnoreCase))
                     {
                         File.Move(partPath, destinationPath, overwrite: true);
-                        ReportDelta(expectedSize);
+                        ReportDelta(expectedSize - credited);
                         ReportAbsolute(expectedSize);
                         return;
                     }
@@ -874,9 +876,9 @@ public sealed class UpdateEngine : IDisposable
                 var absolute = resuming ? existing : 0L;
                 if (resuming)
                 {
-                    // When resuming, the bytes already on disk are reported as a single delta so
-                    // shared counters include them.
-                    ReportDelta(existing);
+                    // When resuming, the bytes already on disk that no earlier attempt credited are
+                    // reported as a single delta so shared counters include them.
+                    ReportDelta(existing - credited);
                     ReportAbsolute(absolute);
                 }
                 else
@@ -943,8 +945,10 @@ public sealed class UpdateEngine : IDisposable
         // Zero-byte deltas are dropped, so callers only see positive additions.
         void ReportDelta(long delta)
         {
-            if (delta > 0)
-                onBytesDelta?.Invoke(delta);
+            if (delta <= 0)
+                return;
+            credited += delta;
+            onBytesDelta?.Invoke(delta);
         }
     }
 
