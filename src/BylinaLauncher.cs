@@ -5,8 +5,6 @@
  * get usable values. The log helpers append lines to one shared file under local app data,
  * serialise writes with a lock and count errors atomically for later reads.
  */
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
