@@ -502,13 +502,13 @@ public sealed class MainForm : Form
             // S(240), even in a tiny window.
             var contentW = Math.Max(S(240), cw - pad * 2);
 
-            var logoSize = S(164);
+            var logoW = S(164);
             var logoH = S(124);
-            _picLogo.Bounds = new Rectangle(pad, S(24), logoSize, logoH);
+            _picLogo.Bounds = new Rectangle(pad, S(24), logoW, logoH);
 
             // At 96 DPI textLeft is 28+164+20 = 212 and textW is 720-212-28 = 480, with S(140) as
             // the floor.
-            var textLeft = pad + logoSize + S(20);
+            var textLeft = pad + logoW + S(20);
             var textW = Math.Max(S(140), cw - textLeft - pad);
 
             var fontsChanged = _lastFontDpi != _currentDpi;
@@ -569,12 +569,12 @@ public sealed class MainForm : Form
             // 450-16-36 = 398, the detail top is 398-6-22 = 370, and the stage top is 370-2-26 =
             // 342.
             var barTop = footerTop - S(16) - barH;
-            var stageH = S(22);
-            var detailTop = barTop - S(6) - stageH;
+            var detailH = S(22);
+            var detailTop = barTop - S(6) - detailH;
             var stageTop = detailTop - S(2) - S(26);
 
             _lblStage.Bounds = new Rectangle(pad, stageTop, contentW, S(26));
-            _lblDetail.Bounds = new Rectangle(pad, detailTop, contentW, stageH);
+            _lblDetail.Bounds = new Rectangle(pad, detailTop, contentW, detailH);
 
             _progressBar.SetDpiScale(DpiScale);
             _progressBar.Bounds = new Rectangle(pad, barTop, contentW, barH);
@@ -584,9 +584,9 @@ public sealed class MainForm : Form
             var notesHdrH = S(22);
             // The notes header and the launcher-version label share one row: the version takes up
             // to S(200) on the right, and the header gets the remainder, at least S(80).
-            var notesHalfW = Math.Min(S(200), contentW / 2);
-            _lblNotesHdr.Bounds = new Rectangle(pad, notesHdrTop, Math.Max(S(80), contentW - notesHalfW), notesHdrH);
-            _lblLauncherVer.Bounds = new Rectangle(cw - pad - notesHalfW, notesHdrTop, notesHalfW, notesHdrH);
+            var launcherVerW = Math.Min(S(200), contentW / 2);
+            _lblNotesHdr.Bounds = new Rectangle(pad, notesHdrTop, Math.Max(S(80), contentW - launcherVerW), notesHdrH);
+            _lblLauncherVer.Bounds = new Rectangle(cw - pad - launcherVerW, notesHdrTop, launcherVerW, notesHdrH);
 
             var changelogTop = notesHdrTop + notesHdrH + S(6);
             // The changelog fills what is left between the header row and the stage label, with
@@ -1015,8 +1015,7 @@ public sealed class MainForm : Form
         {
             LauncherLog.Error("RunUpdateFlowAsync", ex);
             _lblStage.Text = "Ошибка обновления";
-            var hint = FriendlyUpdateError(ex);
-            _lblDetail.Text = hint + "  ·  нажмите «Повторить».";
+            _lblDetail.Text = FriendlyUpdateError(ex) + "  ·  нажмите «Повторить».";
             _changelog.SetNotes(["Обновление не удалось.", "Проверьте интернет и нажмите «Повторить» под полосой прогресса."]);
             _btnPlay.Text = "ПОВТОРИТЬ";
             _btnPlay.Enabled = true;
