@@ -26,15 +26,15 @@ public sealed class MainForm : Form
     /// Fixed palette. BgTop and BgDark form the background gradient, the gold shades draw the
     /// frame, corners and separator, and the cream and bone shades are used for label text.
     /// </summary>
-    private static readonly Color BgDark = Color.FromArgb(20, 14, 10);
-    private static readonly Color BgTop = Color.FromArgb(33, 21, 13);
-    private static readonly Color GoldBright = Color.FromArgb(255, 224, 130);
-    private static readonly Color Gold = Color.FromArgb(255, 214, 110);
-    private static readonly Color GoldDeep = Color.FromArgb(224, 165, 38);
-    private static readonly Color GoldOuter = Color.FromArgb(132, 96, 38);
-    private static readonly Color Cream = Color.FromArgb(242, 228, 196);
-    private static readonly Color Bone = Color.FromArgb(196, 184, 160);
-    private static readonly Color BoneMuted = Color.FromArgb(148, 136, 114);
+    internal static readonly Color BgDark = Color.FromArgb(20, 14, 10);
+    internal static readonly Color BgTop = Color.FromArgb(33, 21, 13);
+    internal static readonly Color GoldBright = Color.FromArgb(255, 224, 130);
+    internal static readonly Color Gold = Color.FromArgb(255, 214, 110);
+    internal static readonly Color GoldDeep = Color.FromArgb(224, 165, 38);
+    internal static readonly Color GoldOuter = Color.FromArgb(132, 96, 38);
+    internal static readonly Color Cream = Color.FromArgb(242, 228, 196);
+    internal static readonly Color Bone = Color.FromArgb(196, 184, 160);
+    internal static readonly Color BoneMuted = Color.FromArgb(148, 136, 114);
 
     /// <summary>
     /// Set once by the constructor; these select which path the Shown handler runs and supply the
@@ -789,7 +789,7 @@ public sealed class MainForm : Form
             {
                 using var sepBrush = new LinearGradientBrush(
                     new Point(lineLeft, lineY), new Point(lineLeft + lineW, lineY),
-                    GoldDeep, Color.FromArgb(0x28, 224, 165, 38));
+                    GoldDeep, Color.FromArgb(0x28, GoldDeep));
                 using var sepPen = new Pen(sepBrush, Math.Max(1f, DpiScale));
                 g.DrawLine(sepPen, lineLeft, lineY, lineLeft + lineW, lineY);
             }

@@ -58,7 +58,7 @@ public sealed class ThemedButton : ThemedControl
     private readonly bool _primary;
 
     public ThemedButton(bool primary)
-        : base(Color.FromArgb(20, 14, 10))
+        : base(MainForm.BgDark)
     {
         _primary = primary;
     }
@@ -80,15 +80,15 @@ public sealed class ThemedButton : ThemedControl
         Color top, bottom, edge, text;
         if (!Enabled)
         {
-            (top, bottom, edge, text) = (Color.FromArgb(62, 50, 38), Color.FromArgb(46, 36, 27), Color.FromArgb(96, 82, 60), Color.FromArgb(148, 136, 114));
+            (top, bottom, edge, text) = (Color.FromArgb(62, 50, 38), Color.FromArgb(46, 36, 27), Color.FromArgb(96, 82, 60), MainForm.BoneMuted);
         }
         else if (_primary)
         {
-            (top, bottom, edge, text) = (Color.FromArgb(255, 224, 130), Color.FromArgb(224, 165, 38), Color.FromArgb(255, 236, 170), Color.FromArgb(20, 14, 10));
+            (top, bottom, edge, text) = (MainForm.GoldBright, MainForm.GoldDeep, Color.FromArgb(255, 236, 170), MainForm.BgDark);
         }
         else
         {
-            (top, bottom, edge, text) = (Color.FromArgb(44, 31, 20), Color.FromArgb(28, 19, 12), Color.FromArgb(132, 96, 38), Color.FromArgb(242, 228, 196));
+            (top, bottom, edge, text) = (Color.FromArgb(44, 31, 20), Color.FromArgb(28, 19, 12), MainForm.GoldOuter, MainForm.Cream);
         }
         using (var fill = new LinearGradientBrush(rect, top, bottom, LinearGradientMode.Vertical))
             g.FillRectangle(fill, rect);
@@ -107,7 +107,7 @@ public sealed class GoldProgressBar : ThemedControl
     private double _value;
 
     public GoldProgressBar()
-        : base(Color.FromArgb(20, 14, 10))
+        : base(MainForm.BgDark)
     {
     }
 
@@ -131,16 +131,16 @@ public sealed class GoldProgressBar : ThemedControl
         if (fillW > 0 && inner.Height > 0)
         {
             var fillRect = new Rectangle(inner.X, inner.Y, fillW, inner.Height);
-            using var fill = new LinearGradientBrush(fillRect, Color.FromArgb(224, 165, 38), Color.FromArgb(255, 224, 130), LinearGradientMode.Horizontal);
+            using var fill = new LinearGradientBrush(fillRect, MainForm.GoldDeep, MainForm.GoldBright, LinearGradientMode.Horizontal);
             g.FillRectangle(fill, fillRect);
         }
-        DrawEdge(g, rect, Color.FromArgb(132, 96, 38));
+        DrawEdge(g, rect, MainForm.GoldOuter);
         var label = (int)Math.Round(_value * 100) + " %";
         var flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine;
         var shadow = rect;
         shadow.Offset(1, 1);
-        TextRenderer.DrawText(g, label, Font, shadow, Color.FromArgb(20, 14, 10), flags);
-        TextRenderer.DrawText(g, label, Font, rect, Color.FromArgb(242, 228, 196), flags);
+        TextRenderer.DrawText(g, label, Font, shadow, MainForm.BgDark, flags);
+        TextRenderer.DrawText(g, label, Font, rect, MainForm.Cream, flags);
     }
 }
 
@@ -168,7 +168,7 @@ public sealed class ThemedChangelogPanel : ThemedControl
         g.SmoothingMode = SmoothingMode.AntiAlias;
         using (var fill = new SolidBrush(BackColor))
             g.FillRectangle(fill, rect);
-        DrawEdge(g, rect, Color.FromArgb(132, 96, 38));
+        DrawEdge(g, rect, MainForm.GoldOuter);
 
         var pad = S(10);
         var bullet = Math.Max(2, S(5));
@@ -178,7 +178,7 @@ public sealed class ThemedChangelogPanel : ThemedControl
             return;
         var flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix;
         var lineH = TextRenderer.MeasureText(g, "Ag", Font, new Size(textW, int.MaxValue), flags).Height;
-        using var bulletBrush = new SolidBrush(Color.FromArgb(255, 214, 110));
+        using var bulletBrush = new SolidBrush(MainForm.Gold);
         var y = pad;
         foreach (var note in _notes)
         {
@@ -187,7 +187,7 @@ public sealed class ThemedChangelogPanel : ThemedControl
             var h = TextRenderer.MeasureText(g, note, Font, new Size(textW, int.MaxValue), flags).Height;
             g.FillEllipse(bulletBrush, pad, y + (lineH - bullet) / 2, bullet, bullet);
             TextRenderer.DrawText(g, note, Font, new Rectangle(textLeft, y, textW, Math.Min(h, Height - pad - y)),
-                Color.FromArgb(242, 228, 196), flags);
+                MainForm.Cream, flags);
             y += h + S(4);
         }
     }
