@@ -524,7 +524,7 @@ public sealed class UpdateEngine : IDisposable
         var backupDir = installDir.TrimEnd('\\', '/') + ".backup";
         Directory.CreateDirectory(stagingDir);
 
-        // 4. Analysis + download pass: download to staging dir
+        // Analysis + download pass: download to staging dir
         // Analyze delta plans in parallel before download to compute missing bytes accurately.
         var deltaPlans = new ConcurrentDictionary<string, BlockDeltaPlan>(StringComparer.OrdinalIgnoreCase);
         // Block reuse applies only to changed files that carry a "cdc-sync-v1" chunk list and
@@ -678,7 +678,7 @@ public sealed class UpdateEngine : IDisposable
         // Use actual downloaded bytes for summary (may be less than the total when files are skipped via SHA-match)
         var actualDownloadedBytes = Volatile.Read(ref downloadedBytes);
 
-        // 5. Atomic swap phase
+        // Atomic swap phase
         progress?.Report(new UpdateProgress("Установка обновления", "Применение версии " + manifest.Version + "…", 0.94, totalToDownload, totalToDownload, 0));
 
         // Clean up old backup if exists
@@ -694,7 +694,7 @@ public sealed class UpdateEngine : IDisposable
 
         try
         {
-            // a) backup old files (being replaced or deleted)
+            // Backup old files (being replaced or deleted)
             foreach (var file in downloadList)
             {
                 // Old files are moved, not copied. From this point their install paths stay empty
@@ -728,7 +728,7 @@ public sealed class UpdateEngine : IDisposable
                 }
             }
 
-            // b) move in staged files with a safety net: if any move throws, `catch` below
+            // Move in staged files with a safety net: if any move throws, `catch` below
             // restores from backupDir, so the user is not left with a half-applied game.
             foreach (var file in downloadList)
             {
@@ -742,7 +742,7 @@ public sealed class UpdateEngine : IDisposable
                 File.Move(stagedPath, finalPath, overwrite: true);
             }
 
-            // c) atomic write of new state
+            // Atomic write of new state
             var newState = new InstalledState
             {
                 Version = manifest.Version,
@@ -755,7 +755,7 @@ public sealed class UpdateEngine : IDisposable
             await File.WriteAllTextAsync(tmpState, JsonSerializer.Serialize(newState, JsonOpts), ct);
             File.Move(tmpState, installedPath, overwrite: true);
 
-            // d) delete staging
+            // Delete staging
             TryDeleteDir(stagingRoot);
 
             // If everything is successful, remove backup directory
