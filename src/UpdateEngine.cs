@@ -52,13 +52,13 @@ public sealed class UpdateEngine : IDisposable
         _maxConcurrency = Math.Clamp(maxConcurrency, 1, 8);
         // An injected handler is used unchanged, so none of these pool or decompression settings
         // apply to it. The HttpClient created below disposes it together with itself.
-        var handler2 = handler ?? new HttpClientHandler
+        var httpHandler = handler ?? new HttpClientHandler
         {
             AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
             MaxConnectionsPerServer = _maxConcurrency + 2
         };
 
-        _http = new HttpClient(handler2)
+        _http = new HttpClient(httpHandler)
         {
             Timeout = TimeSpan.FromMinutes(15)
         };
@@ -168,7 +168,7 @@ public sealed class UpdateEngine : IDisposable
             totalBytes > 0 ? "0 Б / " + FormatBytes(totalBytes) : "Подключение…",
             0.05, 0, totalBytes, 0));
 
-        var download = ResolveRelativeUrl(manifestUrl, manifest.Launcher.Url);
+        var downloadUri = ResolveRelativeUrl(manifestUrl, manifest.Launcher.Url);
         // Both side files live in the executable's folder, so the swap below is a pair of renames
         // within one directory.
         var newPath = currentExePath + ".new";
@@ -179,7 +179,7 @@ public sealed class UpdateEngine : IDisposable
             // No delta callback is passed. Only the absolute position is tracked, so bytes resumed
             // from an earlier .part file show as already done.
             await DownloadFileWithResumeAndVerifyAsync(
-                download,
+                downloadUri,
                 newPath,
                 expectedSize,
                 expectedSha,
@@ -836,8 +836,8 @@ public sealed class UpdateEngine : IDisposable
 
                 if (existing == expectedSize && expectedSize > 0)
                 {
-                    var sha0 = await ComputeSha256Async(partPath, ct);
-                    if (string.Equals(sha0, expectedSha, StringComparison.OrdinalIgnoreCase))
+                    var partSha = await ComputeSha256Async(partPath, ct);
+                    if (string.Equals(partSha, expectedSha, StringComparison.OrdinalIgnoreCase))
                     {
                         File.Move(partPath, destinationPath, overwrite: true);
                         ReportDelta(expectedSize - credited);
@@ -861,7 +861,7 @@ public sealed class UpdateEngine : IDisposable
                 // and the next attempt starts from zero without a delay. If this happens on the
                 // third attempt, the loop ends and the last recorded error, or a generic
                 // IOException, is thrown.
-                if (resp.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
+                if (resp.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                 {
                     if (File.Exists(partPath))
                         File.Delete(partPath);
@@ -872,7 +872,7 @@ public sealed class UpdateEngine : IDisposable
                 // Only a 206 response appends to the partial file. A 200 response to a range
                 // request carries the full body, so the file is recreated and the position
                 // restarts at 0.
-                var resuming = resp.StatusCode == System.Net.HttpStatusCode.PartialContent && existing > 0;
+                var resuming = resp.StatusCode == HttpStatusCode.PartialContent && existing > 0;
                 var absolute = resuming ? existing : 0L;
                 if (resuming)
                 {
@@ -1335,7 +1335,7 @@ public sealed class UpdateEngine : IDisposable
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
                 req.Headers.Range = new RangeHeaderValue(start, end);
                 using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
-                if (resp.StatusCode != System.Net.HttpStatusCode.PartialContent)
+                if (resp.StatusCode != HttpStatusCode.PartialContent)
                     throw new IOException($"Server returned {(int)resp.StatusCode} instead of 206 Partial Content for range {start}-{end}");
 
                 var result = new byte[expected];
