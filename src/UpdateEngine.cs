@@ -694,7 +694,7 @@ public sealed class UpdateEngine : IDisposable
 
         try
         {
-            // Backup old files (being replaced or deleted)
+            // Back up old files (being replaced or deleted)
             foreach (var file in downloadList)
             {
                 // Old files are moved, not copied. From this point their install paths stay empty
